@@ -1,0 +1,101 @@
+-- BriviBex database (MariaDB dialect): the tables, functions and procedures that EscalationMail calls
+-- through the SQL Server stand-in, and the rows it reads at start. Load into an empty database.
+
+-- T-SQL functions that MariaDB lacks
+CREATE FUNCTION getdate() RETURNS DATETIME RETURN NOW();
+CREATE FUNCTION SCOPE_IDENTITY() RETURNS BIGINT RETURN LAST_INSERT_ID();
+
+CREATE TABLE settings (
+    id VARCHAR(50) PRIMARY KEY,
+    name VARCHAR(500)
+);
+
+CREATE TABLE MailRuleMaster (
+    Id INT PRIMARY KEY,
+    Category VARCHAR(50) NOT NULL,
+    Activity VARCHAR(50) NOT NULL,
+    RuleLevel INT,
+    RuleLagDays INT,
+    ActionBy VARCHAR(200),
+    EMailIds VARCHAR(500),
+    CCEmailId VARCHAR(500),
+    ToName VARCHAR(200)
+);
+
+CREATE TABLE MailRuleLog (
+    Id INT AUTO_INCREMENT PRIMARY KEY,
+    DistributorId VARCHAR(20),
+    ActionBy VARCHAR(50),
+    InsertedDate DATETIME
+);
+
+CREATE TABLE Distributor (
+    DistributorId INT PRIMARY KEY,
+    ERPCode VARCHAR(50) NOT NULL,
+    DistributorName VARCHAR(200) NOT NULL,
+    DivisionName VARCHAR(100),
+    EMailIds VARCHAR(500),
+    CCEmailId VARCHAR(500),
+    Mobile VARCHAR(20),
+    LastImportDate DATETIME,
+    LastInvoiceDate DATETIME
+);
+
+DELIMITER //
+
+-- A distributor is due for a rule when its last import is older than the rule's lag days.
+-- DISTRIBUTOR rules mail the distributor; other rules mail the rule's recipients, one group per EMailIds and level.
+CREATE PROCEDURE prDistributorEscalationMail(IN p_User VARCHAR(50))
+BEGIN
+    SELECT d.DistributorId, r.ActionBy,
+           CASE WHEN r.ActionBy = 'DISTRIBUTOR' THEN d.EMailIds ELSE r.EMailIds END AS EMailIds,
+           d.CCEmailId, r.RuleLevel, r.RuleLagDays, r.Id AS RuleId,
+           CASE WHEN r.ActionBy = 'DISTRIBUTOR' THEN d.DistributorName ELSE r.ToName END AS ToName,
+           d.LastImportDate, d.LastInvoiceDate
+    FROM MailRuleMaster r
+    JOIN Distributor d ON DATEDIFF(CURDATE(), d.LastImportDate) > r.RuleLagDays
+    WHERE r.Category = 'DNF' AND r.Activity = 'MAIL'
+    ORDER BY r.RuleLevel, EMailIds, d.DistributorId;
+END //
+
+-- p_DistributorIds is a quoted id list such as '5','6'
+CREATE PROCEDURE prDistributorEscalationMailDetails(IN p_DistributorIds TEXT)
+BEGIN
+    SELECT d.ERPCode AS `ERP Code`, d.DistributorName AS Distributor, d.DivisionName AS Division,
+           DATE_FORMAT(d.LastImportDate, '%d/%b/%Y') AS `Last Import`,
+           DATE_FORMAT(d.LastInvoiceDate, '%d/%b/%Y') AS `Last Invoice`,
+           DATEDIFF(CURDATE(), d.LastImportDate) AS `Lag Days`
+    FROM Distributor d
+    WHERE LOCATE(CONCAT('''', d.DistributorId, ''''), p_DistributorIds) > 0
+    ORDER BY d.DistributorId;
+END //
+
+CREATE PROCEDURE prDistributorEscalationMail_DNU(IN p_User VARCHAR(50))
+BEGIN
+    SELECT d.DistributorName AS Distributor, d.ERPCode, d.DivisionName, r.RuleLagDays,
+           DATEDIFF(CURDATE(), d.LastImportDate) AS LagDays, d.LastImportDate,
+           CASE WHEN r.ActionBy = 'DISTRIBUTOR' THEN d.EMailIds ELSE r.EMailIds END AS EmailIds,
+           r.RuleLevel, r.Id AS RuleId,
+           CASE WHEN r.ActionBy = 'DISTRIBUTOR' THEN d.DistributorName ELSE r.ToName END AS ToName,
+           d.LastInvoiceDate, d.DistributorId, r.ActionBy, d.CCEmailId
+    FROM MailRuleMaster r
+    JOIN Distributor d ON DATEDIFF(CURDATE(), d.LastImportDate) > r.RuleLagDays
+    WHERE r.Category = 'DNU' AND r.Activity = 'MAIL'
+    ORDER BY r.RuleLevel, EmailIds, d.DistributorId;
+END //
+
+DELIMITER ;
+
+-- Folders are relative to the checkout root, where run.sh starts the program
+INSERT INTO settings (id, name) VALUES
+    ('SAPLMAILERPATH', 'Mailer/'),
+    ('MailBodyFormatPath', 'MailBodyFormat'),
+    ('MAILFROM', 'escalation@brivibex.example'),
+    ('MailUploadedData', 'MailUploadedData/'),
+    ('COMPANYALIAS', 'BRIVIBEX'),
+    ('IMPORTPATH', 'Import/');
+
+INSERT INTO MailRuleMaster (Id, Category, Activity, RuleLevel, RuleLagDays, ActionBy, EMailIds, CCEmailId, ToName) VALUES
+    (1, 'DNF', 'MAIL', 1, 2, 'DISTRIBUTOR', NULL, NULL, NULL),
+    (2, 'DNF', 'MAIL', 2, 5, 'MANUFACTURER', 'sales.manager@brivibex.example', NULL, 'Sales Manager'),
+    (3, 'DNU', 'MAIL', 1, 3, 'DISTRIBUTOR', NULL, NULL, NULL);
