@@ -37,8 +37,33 @@ CREATE TABLE Distributor (
     EMailIds VARCHAR(500),
     CCEmailId VARCHAR(500),
     Mobile VARCHAR(20),
+    TelegramChatId VARCHAR(50),
     LastImportDate DATETIME,
     LastInvoiceDate DATETIME
+);
+
+-- Mails of file uploads waiting for the mailer
+CREATE TABLE TORVOLORMailerTableEntry (
+    Id INT AUTO_INCREMENT PRIMARY KEY,
+    MailSubjet VARCHAR(500),
+    MailBody TEXT,
+    MailTo VARCHAR(500),
+    MailCC VARCHAR(500),
+    MailAttachmentsPath VARCHAR(1000),
+    PendingFlag VARCHAR(5) NOT NULL DEFAULT 'True',
+    InsertedDate DATETIME DEFAULT CURRENT_TIMESTAMP
+);
+
+-- WhatsApp messages waiting to be sent; Filename holds the file's content in base64, Path its name
+CREATE TABLE TORVOLORWhatsAppTableEntry (
+    Id INT AUTO_INCREMENT PRIMARY KEY,
+    MobileNumber VARCHAR(20) NOT NULL,
+    TemplateName VARCHAR(100),
+    TemplateType VARCHAR(50),
+    ParameterValues VARCHAR(1000),
+    Path VARCHAR(260),
+    Filename LONGTEXT,
+    SentOn DATETIME NULL
 );
 
 DELIMITER //
@@ -84,6 +109,42 @@ BEGIN
     ORDER BY r.RuleLevel, EmailIds, d.DistributorId;
 END //
 
+CREATE PROCEDURE prDistributorFileUploadTriggerMails(IN p_User VARCHAR(50))
+BEGIN
+    SELECT Id, MailSubjet, MailBody, MailTo, MailCC, MailAttachmentsPath
+    FROM TORVOLORMailerTableEntry
+    WHERE PendingFlag = 'True'
+    ORDER BY Id;
+END //
+
+-- p_Flag '0' lists the pending messages; '1' marks message p_Id sent
+CREATE PROCEDURE PrGet_TORVOLORWhatsAppTableEntry(IN p_Flag VARCHAR(1), IN p_Id VARCHAR(20))
+BEGIN
+    IF p_Flag = '1' THEN
+        UPDATE TORVOLORWhatsAppTableEntry SET SentOn = NOW() WHERE Id = p_Id;
+    ELSE
+        SELECT Id, MobileNumber, TemplateName, TemplateType, ParameterValues, Path, Filename, SentOn
+        FROM TORVOLORWhatsAppTableEntry
+        WHERE SentOn IS NULL
+        ORDER BY Id;
+    END IF;
+END //
+
+-- Distributors whose file upload is later than the lag days of the DNF rule of the activity (SMS or TELEGRAM);
+-- a Telegram rule's ActionBy is its bot token
+CREATE PROCEDURE prDistributorFileUploadAlert(IN p_User VARCHAR(50), IN p_Activity VARCHAR(20))
+BEGIN
+    SELECT d.DistributorId AS SMSID, d.DistributorId AS TelegramID, d.Mobile AS MOBILE,
+           CONCAT('Dear ', d.DistributorName, ', your data has not been uploaded since ',
+                  DATE_FORMAT(d.LastImportDate, '%d/%b/%Y'), '. Please upload it today.') AS MSG,
+           r.ActionBy AS TOKENID, d.TelegramChatId AS CHATID
+    FROM MailRuleMaster r
+    JOIN Distributor d ON DATEDIFF(CURDATE(), d.LastImportDate) > r.RuleLagDays
+    WHERE r.Category = 'DNF' AND r.Activity = p_Activity AND d.Mobile IS NOT NULL
+      AND (p_Activity <> 'TELEGRAM' OR d.TelegramChatId IS NOT NULL)
+    ORDER BY d.DistributorId;
+END //
+
 DELIMITER ;
 
 -- Folders are relative to the checkout root, where run.sh starts the program
@@ -98,4 +159,7 @@ INSERT INTO settings (id, name) VALUES
 INSERT INTO MailRuleMaster (Id, Category, Activity, RuleLevel, RuleLagDays, ActionBy, EMailIds, CCEmailId, ToName) VALUES
     (1, 'DNF', 'MAIL', 1, 2, 'DISTRIBUTOR', NULL, NULL, NULL),
     (2, 'DNF', 'MAIL', 2, 5, 'MANUFACTURER', 'sales.manager@brivibex.example', NULL, 'Sales Manager'),
-    (3, 'DNU', 'MAIL', 1, 3, 'DISTRIBUTOR', NULL, NULL, NULL);
+    (3, 'DNU', 'MAIL', 1, 3, 'DISTRIBUTOR', NULL, NULL, NULL),
+    (4, 'FileUpload', 'MAIL', NULL, NULL, NULL, NULL, NULL, NULL),
+    (8, 'DNF', 'SMS', 1, 2, 'DISTRIBUTOR', NULL, NULL, NULL),
+    (9, 'DNF', 'TELEGRAM', 1, 2, '123456:BriviBexBotToken', NULL, NULL, NULL);

@@ -34,6 +34,8 @@ namespace EscalationMail.Tests
             Sql("update settings set name = ? where id = 'IMPORTPATH'", Folder + "/Import/");
             Sql("delete from Distributor");
             Sql("delete from MailRuleLog");
+            Sql("delete from TORVOLORMailerTableEntry");
+            Sql("delete from TORVOLORWhatsAppTableEntry");
         }
 
         public void Dispose()
@@ -69,10 +71,10 @@ namespace EscalationMail.Tests
         }
 
         // Distributor whose last import was daysAgo days ago
-        protected static void AddDistributor(int id, string name, int daysAgo, string email, string mobile = null)
+        protected static void AddDistributor(int id, string name, int daysAgo, string email, string mobile = null, string chatId = null)
         {
-            Sql("insert into Distributor (DistributorId, ERPCode, DistributorName, DivisionName, EMailIds, CCEmailId, Mobile, LastImportDate, LastInvoiceDate) "
-                + "values (?, ?, ?, 'Foods', ?, ?, ?, ?, ?)", id, "ERP" + id, name, email, email == null ? null : "cc." + email, mobile,
+            Sql("insert into Distributor (DistributorId, ERPCode, DistributorName, DivisionName, EMailIds, CCEmailId, Mobile, TelegramChatId, LastImportDate, LastInvoiceDate) "
+                + "values (?, ?, ?, 'Foods', ?, ?, ?, ?, ?, ?)", id, "ERP" + id, name, email, email == null ? null : "cc." + email, mobile, chatId,
                 DateTime.Today.AddDays(-daysAgo).ToString("yyyy-MM-dd"), DateTime.Today.AddDays(-daysAgo - 1).ToString("yyyy-MM-dd"));
         }
 
