@@ -66,6 +66,53 @@ CREATE TABLE TORVOLORWhatsAppTableEntry (
     SentOn DATETIME NULL
 );
 
+-- Items that a distributor sends; ProductCode stays NULL until the item is mapped to a product
+CREATE TABLE DistributorItem (
+    DistributorId INT NOT NULL,
+    ItemCode VARCHAR(50) NOT NULL,
+    ItemName VARCHAR(200),
+    ProductCode VARCHAR(50),
+    InsertedDate DATETIME DEFAULT CURRENT_TIMESTAMP,
+    PRIMARY KEY (DistributorId, ItemCode)
+);
+
+-- Secondary sales that distributors report
+CREATE TABLE DistributorSales (
+    Id INT AUTO_INCREMENT PRIMARY KEY,
+    DistributorId INT NOT NULL,
+    InvoiceNo VARCHAR(50),
+    InvoiceDate DATE,
+    ItemCode VARCHAR(50),
+    ItemName VARCHAR(200),
+    Quantity DECIMAL(18, 3),
+    Amount DECIMAL(18, 2)
+);
+
+-- One row per validation mail; DistributorId padded to 15 digits; IsActive 'true' while no answer came
+CREATE TABLE DistributorSalesValidationMailStatus (
+    Id INT AUTO_INCREMENT PRIMARY KEY,
+    DistributorId VARCHAR(15) NOT NULL,
+    IsActive VARCHAR(5),
+    InsertedDate DATETIME,
+    FrommailId VARCHAR(200),
+    TomailId VARCHAR(500),
+    CCMailID VARCHAR(500),
+    MailSubject VARCHAR(500),
+    mailAttachmentPath VARCHAR(1000),
+    PendingRetryCount INT,
+    SNSFromDate DATETIME,
+    SNSToDate DATETIME,
+    MailBody TEXT
+);
+
+CREATE TABLE ReminderMailDetails (
+    Id INT AUTO_INCREMENT PRIMARY KEY,
+    ValidationMailMasterId INT NOT NULL,
+    MailSentDateTime DATETIME,
+    MailSubject VARCHAR(500),
+    MailBody TEXT
+);
+
 DELIMITER //
 
 -- A distributor is due for a rule when its last import is older than the rule's lag days.
@@ -145,6 +192,52 @@ BEGIN
     ORDER BY d.DistributorId;
 END //
 
+-- Items not mapped to a product for more than p_RuleLagDays days; the fourth column is the distributor,
+-- the last three (left out of the sheet) the recipient
+CREATE PROCEDURE prDistributorEscalationMail_UnmappedItem(IN p_User VARCHAR(50), IN p_RuleLagDays VARCHAR(10))
+BEGIN
+    SELECT d.ERPCode AS DistributorCode, i.ItemCode, i.ItemName, d.DistributorName AS Distributor,
+           DATE_FORMAT(i.InsertedDate, '%d/%b/%Y') AS UnmappedSince, DATEDIFF(CURDATE(), i.InsertedDate) AS DaysUnmapped,
+           d.EMailIds, d.CCEmailId, d.DistributorName AS ToName
+    FROM DistributorItem i
+    JOIN Distributor d ON d.DistributorId = i.DistributorId
+    WHERE i.ProductCode IS NULL AND DATEDIFF(CURDATE(), i.InsertedDate) > CAST(p_RuleLagDays AS INT)
+    ORDER BY d.EMailIds, d.ERPCode, i.ItemCode;
+END //
+
+-- The validation period is the previous calendar month. FIRST: distributors with sales in it and no
+-- validation mail for it; REMINDER: validation mails still active, sent before today and not reminded today.
+CREATE PROCEDURE prDistributorEscalationMail_Validation(IN p_User VARCHAR(50))
+BEGIN
+    DECLARE v_From DATE DEFAULT DATE_SUB(DATE_SUB(CURDATE(), INTERVAL DAYOFMONTH(CURDATE()) - 1 DAY), INTERVAL 1 MONTH);
+    SELECT 'FIRST' AS MailStatus, d.DistributorId, d.ERPCode AS ErpCode, d.EMailIds AS emailids, d.CCEmailId,
+           d.DistributorName AS ToName, NULL AS MailId, NULL AS MailSubject, NULL AS MailSentDate
+    FROM Distributor d
+    WHERE d.EMailIds IS NOT NULL
+      AND EXISTS (SELECT 1 FROM DistributorSales s WHERE s.DistributorId = d.DistributorId
+                  AND s.InvoiceDate BETWEEN v_From AND LAST_DAY(v_From))
+      AND NOT EXISTS (SELECT 1 FROM DistributorSalesValidationMailStatus m
+                      WHERE m.DistributorId = LPAD(d.DistributorId, 15, '0') AND DATE(m.SNSFromDate) = v_From)
+    UNION ALL
+    SELECT 'REMINDER', d.DistributorId, d.ERPCode, m.TomailId, m.CCMailID, d.DistributorName, m.Id, m.MailSubject,
+           DATE_FORMAT(m.InsertedDate, '%d/%b/%Y')
+    FROM DistributorSalesValidationMailStatus m
+    JOIN Distributor d ON LPAD(d.DistributorId, 15, '0') = m.DistributorId
+    WHERE m.IsActive = 'true' AND DATE(m.InsertedDate) < CURDATE()
+      AND NOT EXISTS (SELECT 1 FROM ReminderMailDetails r WHERE r.ValidationMailMasterId = m.Id AND DATE(r.MailSentDateTime) = CURDATE());
+END //
+
+-- Two result sets: the validation period, then the distributor's sales rows in it
+CREATE PROCEDURE prDistributorSnSValidationMails(IN p_DistributorId VARCHAR(15))
+BEGIN
+    DECLARE v_From DATE DEFAULT DATE_SUB(DATE_SUB(CURDATE(), INTERVAL DAYOFMONTH(CURDATE()) - 1 DAY), INTERVAL 1 MONTH);
+    SELECT v_From AS SNSFromDate, LAST_DAY(v_From) AS SNSToDate;
+    SELECT InvoiceNo, DATE_FORMAT(InvoiceDate, '%d/%b/%Y') AS InvoiceDate, ItemCode, ItemName, Quantity, Amount
+    FROM DistributorSales
+    WHERE DistributorId = CAST(p_DistributorId AS INT) AND InvoiceDate BETWEEN v_From AND LAST_DAY(v_From)
+    ORDER BY InvoiceDate, InvoiceNo, ItemCode;
+END //
+
 DELIMITER ;
 
 -- Folders are relative to the checkout root, where run.sh starts the program
@@ -161,5 +254,7 @@ INSERT INTO MailRuleMaster (Id, Category, Activity, RuleLevel, RuleLagDays, Acti
     (2, 'DNF', 'MAIL', 2, 5, 'MANUFACTURER', 'sales.manager@brivibex.example', NULL, 'Sales Manager'),
     (3, 'DNU', 'MAIL', 1, 3, 'DISTRIBUTOR', NULL, NULL, NULL),
     (4, 'FileUpload', 'MAIL', NULL, NULL, NULL, NULL, NULL, NULL),
+    (5, 'UnmappedItem', 'MAIL', 1, 7, 'DISTRIBUTOR', NULL, NULL, NULL),
+    (6, 'SALESVALIDATION', 'MAIL', 1, NULL, 'DISTRIBUTOR', NULL, NULL, NULL),
     (8, 'DNF', 'SMS', 1, 2, 'DISTRIBUTOR', NULL, NULL, NULL),
     (9, 'DNF', 'TELEGRAM', 1, 2, '123456:BriviBexBotToken', NULL, NULL, NULL);

@@ -36,6 +36,10 @@ namespace EscalationMail.Tests
             Sql("delete from MailRuleLog");
             Sql("delete from TORVOLORMailerTableEntry");
             Sql("delete from TORVOLORWhatsAppTableEntry");
+            Sql("delete from DistributorItem");
+            Sql("delete from DistributorSales");
+            Sql("delete from DistributorSalesValidationMailStatus");
+            Sql("delete from ReminderMailDetails");
         }
 
         public void Dispose()
