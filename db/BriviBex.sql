@@ -113,6 +113,29 @@ CREATE TABLE ReminderMailDetails (
     MailBody TEXT
 );
 
+-- Issues opened in the DNF tracker; IssueId, TrackerRemark and Summary come back from the tracker
+CREATE TABLE DNFIssues (
+    Id INT AUTO_INCREMENT PRIMARY KEY,
+    TicketNo VARCHAR(20),
+    DistributorERPCode VARCHAR(50) NOT NULL,
+    Division VARCHAR(100),
+    Remark VARCHAR(500),
+    RequestFrom VARCHAR(100),
+    InsertDate DATETIME,
+    IsActive VARCHAR(5),
+    IssueId VARCHAR(50),
+    TrackerRemark VARCHAR(500),
+    Summary VARCHAR(1000)
+);
+
+-- Rows of the table-valued parameter of prUpdateDNFAndTracker (the SQL Server stand-in loads them)
+CREATE TABLE TypeDNFTrackerDetails (
+    TicketId VARCHAR(20),
+    IssueId VARCHAR(50),
+    Remark VARCHAR(500),
+    Summary VARCHAR(1000)
+);
+
 DELIMITER //
 
 -- A distributor is due for a rule when its last import is older than the rule's lag days.
@@ -238,6 +261,28 @@ BEGIN
     ORDER BY InvoiceDate, InvoiceNo, ItemCode;
 END //
 
+-- Opens a DNF issue for each distributor past the lag days of the DNF API rule that has no active one,
+-- and returns the issues it opened
+CREATE PROCEDURE prDistributorEscalationMail_API(IN p_User VARCHAR(50))
+BEGIN
+    DECLARE v_LastId INT DEFAULT (SELECT COALESCE(MAX(Id), 0) FROM DNFIssues);
+    INSERT INTO DNFIssues (DistributorERPCode, Division, Remark, RequestFrom, InsertDate, IsActive)
+    SELECT d.ERPCode, d.DivisionName, CONCAT('No data received since ', DATE_FORMAT(d.LastImportDate, '%d/%b/%Y')), 'EscalationMail', NOW(), 'true'
+    FROM Distributor d
+    JOIN MailRuleMaster r ON r.Category = 'DNF' AND r.Activity = 'API'
+    WHERE DATEDIFF(CURDATE(), d.LastImportDate) > r.RuleLagDays
+      AND NOT EXISTS (SELECT 1 FROM DNFIssues i WHERE i.DistributorERPCode = d.ERPCode AND i.IsActive = 'true');
+    UPDATE DNFIssues SET TicketNo = CONCAT('DNF', LPAD(Id, 6, '0')) WHERE Id > v_LastId;
+    SELECT DistributorERPCode, TicketNo, Division, Remark, RequestFrom FROM DNFIssues WHERE Id > v_LastId ORDER BY Id;
+END //
+
+-- Takes the tracker's answer (rows of TypeDNFTrackerDetails) into DNFIssues by ticket
+CREATE PROCEDURE prUpdateDNFAndTracker()
+BEGIN
+    UPDATE DNFIssues i JOIN TypeDNFTrackerDetails t ON t.TicketId = i.TicketNo
+    SET i.IssueId = t.IssueId, i.TrackerRemark = t.Remark, i.Summary = t.Summary;
+END //
+
 DELIMITER ;
 
 -- Folders are relative to the checkout root, where run.sh starts the program
@@ -256,5 +301,6 @@ INSERT INTO MailRuleMaster (Id, Category, Activity, RuleLevel, RuleLagDays, Acti
     (4, 'FileUpload', 'MAIL', NULL, NULL, NULL, NULL, NULL, NULL),
     (5, 'UnmappedItem', 'MAIL', 1, 7, 'DISTRIBUTOR', NULL, NULL, NULL),
     (6, 'SALESVALIDATION', 'MAIL', 1, NULL, 'DISTRIBUTOR', NULL, NULL, NULL),
+    (7, 'DNF', 'API', 1, 5, 'http://127.0.0.1:5080/api/DNF/', NULL, NULL, NULL),
     (8, 'DNF', 'SMS', 1, 2, 'DISTRIBUTOR', NULL, NULL, NULL),
     (9, 'DNF', 'TELEGRAM', 1, 2, '123456:BriviBexBotToken', NULL, NULL, NULL);

@@ -25,3 +25,4 @@ start() { # port, project folder
     echo "stubs/$2 did not start: see stubs/$2/bin/$2.log" >&2; return 1
 }
 start 1433 SqlServer
+start 5080 DnfTracker

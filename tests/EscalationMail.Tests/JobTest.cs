@@ -40,6 +40,7 @@ namespace EscalationMail.Tests
             Sql("delete from DistributorSales");
             Sql("delete from DistributorSalesValidationMailStatus");
             Sql("delete from ReminderMailDetails");
+            Sql("delete from DNFIssues");
         }
 
         public void Dispose()
