@@ -1175,7 +1175,7 @@ namespace BriviBex
 
                     foreach (DataColumn dc in dtRows.Columns)
                     {
-                        if (sheetIndex == 2) //to get colnames for 1 time only
+                        if (sheetIndex == 1) //to get colnames for 1 time only
                         {
                             arrColHeader[0, colOffset] = dc.ColumnName.ToString();
                             colOffset++;

@@ -58,7 +58,7 @@ namespace EscalationMail.Tests
             AddDistributor(5, "Asha Traders", 1, "asha@dist.example");
             DateTime from = DateTime.Today.AddDays(1 - DateTime.Today.Day).AddMonths(-1), to = from.AddMonths(1).AddDays(-1);
             Sql("insert into DistributorSales (DistributorId, InvoiceNo, InvoiceDate, ItemCode, ItemName, Quantity, Amount) values (5, 'INV-1', ?, 'A-100', 'Rice', 10, 4500.5)", from.AddDays(3).ToString("yyyy-MM-dd"));
-            Sql("insert into DistributorSales (DistributorId, InvoiceNo, InvoiceDate, ItemCode, ItemName, Quantity, Amount) values (5, 'INV-2', ?, 'A-200', 'Oil', 2, 300)", to.ToString("yyyy-MM-dd"));
+            Sql("insert into DistributorSales (DistributorId, InvoiceNo, InvoiceDate, ItemCode, ItemName, Quantity, Amount) values (5, 'INV-2', ?, 'A-200', 'Oil', 2, 300)", to.AddMonths(1).ToString("yyyy-MM-dd"));
             string period = from.ToString("ddMMMyyyy") + "_" + to.ToString("ddMMMyyyy");
 
             RunJob("SALESVALIDATION", "MAIL");
@@ -73,7 +73,8 @@ namespace EscalationMail.Tests
             Assert.Equal(body, Sql("select MailBody from DistributorSalesValidationMailStatus where Id = ?", id));
             var rows = Sheet(first["MailAttachmentsPath"].InnerText.Replace('\\', '/'));
             Assert.Equal(new[] { "InvoiceNo", "InvoiceDate", "ItemCode", "ItemName", "Quantity", "Amount" }, rows[0]);
-            Assert.Equal(new[] { "INV-1", "INV-2" }, rows.Skip(1).Where(r => r[0] != "").Select(r => r[0]));
+            Assert.Equal(new[] { "INV-1", "A-100", "Rice", "10", "4500.5" }, rows[1].Where((v, i) => i != 1));
+            Assert.All(rows.Skip(2), r => Assert.All(r, v => Assert.Equal("", v)));
 
             Sql("update DistributorSalesValidationMailStatus set InsertedDate = ?", DateTime.Today.AddDays(-2).ToString("yyyy-MM-dd"));
             foreach (string file in Directory.GetFiles(Path.Combine(Mailer, "PendingMail")))
