@@ -239,12 +239,12 @@ namespace BriviBex
                                             if (!string.IsNullOrEmpty(dt.Rows[i]["EMailIds"].ToString()))
                                             {
                                                 WriteToPendingXML(strEmailSubjectDNF, strMailBody, dt.Rows[i]["EMailIds"].ToString(), strMfgEmailIds, dt.Rows[i]["RuleLevel"].ToString(), " For Distributors:" + getDetailsDistIds, "", strStaticCategory, strStaticCategory + "_" + strPrimaryColValue);
-                                                strMfgEmailIds = string.Empty;//reset string
                                             }
                                             else
                                             {
                                                 WriteToLog("EMailId Missing ", "For RuleLevel=" + dt.Rows[i]["RuleLevel"].ToString() + " for " + getDetailsDistIds);
                                             }
+                                            strMfgEmailIds = string.Empty;//reset string
                                             getDetailsDistIds = "";
                                         }
                                         else
@@ -901,6 +901,7 @@ namespace BriviBex
             catch (Exception ex)
             {
                 WriteToLog("Page_load Error " + strStaticCategory, ex.Message);
+                Application.Exit();
             }
             finally
             {

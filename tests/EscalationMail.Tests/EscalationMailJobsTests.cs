@@ -45,6 +45,37 @@ namespace EscalationMail.Tests
         }
 
         [Fact]
+        public void DnfMailClearsTheCcListOfAGroupWithoutEMailIdsBeforeTheNextGroup()
+        {
+            Sql("insert into MailRuleMaster (Id, Category, Activity, RuleLevel, RuleLagDays, ActionBy, EMailIds, CCEmailId, ToName) values (10, 'DNF', 'MAIL', 2, 3, 'MANUFACTURER', NULL, NULL, 'Area Manager')");
+            try
+            {
+                File.Copy(Path.Combine(Folder, "MailBodyFormat", "MailBodyEscalation_2.txt"), Path.Combine(Folder, "MailBodyFormat", "MailBodyEscalation_10.txt"));
+                AddDistributor(5, "Asha Traders", 10, "asha@dist.example");
+                AddDistributor(8, "Dipa Stores", 4, "dipa@dist.example");
+
+                RunJob("DNF", "MAIL");
+
+                var manager = Pending("PendingMail", "Mail").Single(m => m["MailTo"].InnerText == "sales.manager@brivibex.example");
+                Assert.Equal("cc.asha@dist.example", manager["MailCC"].InnerText);
+            }
+            finally
+            {
+                Sql("delete from MailRuleMaster where Id = 10");
+            }
+        }
+
+        [Fact]
+        public void DnfMailEndsByItselfWhenTheDistributorTemplateIsMissing()
+        {
+            AddDistributor(5, "Asha Traders", 10, "asha@dist.example");
+            File.Delete(Path.Combine(Folder, "MailBodyFormat", "MailBodyEscalation.txt"));
+
+            Assert.True(RunJob("DNF", "MAIL"));
+            Assert.Empty(Pending("PendingMail", "Mail"));
+        }
+
+        [Fact]
         public void DnuMailWritesAMailAndTheDistributorDetailsCsv()
         {
             AddDistributor(5, "Asha Traders", 10, "asha@dist.example");

@@ -83,15 +83,17 @@ namespace EscalationMail.Tests
                 DateTime.Today.AddDays(-daysAgo).ToString("yyyy-MM-dd"), DateTime.Today.AddDays(-daysAgo - 1).ToString("yyyy-MM-dd"));
         }
 
-        // As Program.Main does; a job that fails leaves its window open, so a timer closes it
-        protected static void RunJob(params string[] args)
+        // As Program.Main does; true when the job ended by itself, else a timer closes its window
+        protected static bool RunJob(params string[] args)
         {
             var form = new BriviBex.EscalationMail(args);
             var timer = new Timer { Interval = 60000 };
-            timer.Tick += (sender, e) => form.Close();
+            bool ended = true;
+            timer.Tick += (sender, e) => { ended = false; form.Close(); };
             timer.Start();
             Application.Run(form);
             timer.Dispose();
+            return ended;
         }
 
         protected XmlElement[] Pending(string folder, string node)
