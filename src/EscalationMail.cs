@@ -86,7 +86,8 @@ namespace BriviBex
             if (args.Length > 0)
             {
                 strStaticCategory = args[0].ToUpper();
-                strActivity = args[1].ToUpper();
+                if (args.Length > 1)
+                    strActivity = args[1].ToUpper();
             }
             else
             {
@@ -327,7 +328,7 @@ namespace BriviBex
                                             DataSet Ds = new DataSet();
 
                                             SqlConnection SqlCon1 = new SqlConnection(SqlConnectionString);
-                                            SqlCommand SqlCmd = new SqlCommand("dbo.prUpdateDNFAndTracker", SqlCon);
+                                            SqlCommand SqlCmd = new SqlCommand("dbo.prUpdateDNFAndTracker", SqlCon1);
                                             SqlCmd.CommandTimeout = 0;
                                             SqlCmd.CommandText = "dbo.prUpdateDNFAndTracker";
 
@@ -347,6 +348,7 @@ namespace BriviBex
                                             Sqlda.SelectCommand = SqlCmd;
                                             Sqlda.SelectCommand.CommandTimeout = 0;
                                             Sqlda.Fill(Ds, "DNFTRACKER");
+                                            SqlCon1.Close();
                                             WriteToLog("Update DNFAndTracker : ", "Completed");
                                         }
                                         else
@@ -508,7 +510,7 @@ namespace BriviBex
                                         }
                                         else
                                         {
-                                            expression = "EMailIds is null";
+                                            expression = "EMailIds is null or EMailIds = ''";
                                             DataRow[] sortedRows = dt.Select(expression);
 
                                             DataView view1 = new DataView(sortedRows.CopyToDataTable());
@@ -954,6 +956,7 @@ namespace BriviBex
             {
                 strImportPath = Sqlcmd.ExecuteScalar();
             }
+            sqlcon.Close();
 
             string PathName = string.Empty;
             bool bHeaderPresent = false;
@@ -1096,7 +1099,7 @@ namespace BriviBex
                         }
                         catch (Exception)
                         {
-
+                            throw new Exception(string.Format("Error Parsing Column Value : {0}", row));
                         }
                     }
                     dt.Rows.Add(dr);
@@ -1223,11 +1226,11 @@ namespace BriviBex
             }
             finally
             {
-                xlApp.DisplayAlerts = false;
-                xlWorkBook.Close(true, tempfilename, Type.Missing);
-                xlApp.Workbooks.Close();
+                if (xlApp != null) xlApp.DisplayAlerts = false;
+                xlWorkBook?.Close(true, tempfilename, Type.Missing);
+                xlApp?.Workbooks.Close();
 
-                xlApp.Quit();
+                xlApp?.Quit();
 
                 releaseObject(xlWorkSheet);
                 releaseObject(xlWorkBook);
@@ -1328,11 +1331,11 @@ namespace BriviBex
             }
             finally
             {
-                xlApp.DisplayAlerts = false;
-                xlWorkBook.Close(true, tempfilename, Type.Missing);
-                xlApp.Workbooks.Close();
+                if (xlApp != null) xlApp.DisplayAlerts = false;
+                xlWorkBook?.Close(true, tempfilename, Type.Missing);
+                xlApp?.Workbooks.Close();
 
-                xlApp.Quit();
+                xlApp?.Quit();
 
                 releaseObject(xlWorkSheet);
                 releaseObject(xlWorkBook);
@@ -1678,6 +1681,7 @@ namespace BriviBex
             }
             catch (Exception ex)
             {
+                blnReturnFlag = false;
                 WriteToLog("insertXmlNode method ", ex.ToString());
             }
             return blnReturnFlag;
@@ -2041,11 +2045,13 @@ namespace BriviBex
                     Bitmap imgOut = new Bitmap(imgIn, new Size((int)(imgIn.Width * ratio), (int)(imgIn.Height * ratio)));
                     MemoryStream msImgOutBytes = new MemoryStream();
                     imgOut.Save(msImgOutBytes, imgIn.RawFormat);
+                    imgOut.Dispose();
                     byteArrayImageOut = msImgOutBytes.ToArray();
                     msImgOutBytes.Dispose();
                     msImgOutBytes.Close();
                     ratio = ratio - 0.05f;
                 }
+                imgIn.Dispose();
             }
             catch (Exception ex)
             {
