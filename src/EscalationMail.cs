@@ -1947,6 +1947,7 @@ namespace BriviBex
             }
             catch (Exception ex)
             {
+                blnReturnFlag = false;
                 WriteToLog("Exception(insertXmlNodePendingWhatsApp()):", ex.ToString());
             }
             return blnReturnFlag;
