@@ -1062,7 +1062,7 @@ namespace BriviBex
                             int idx = row.IndexOf(":");
                             if (!String.IsNullOrEmpty(row))
                             {
-                                string strRow = row.ToString().Substring(0, idx - 1).Replace("\"", "");
+                                string strRow = row.Substring(0, idx - 1).Replace("\"", "");
                                 if (!lstDt.Contains(strRow))
                                 {
                                     lstDt.Add(strRow);
@@ -1181,7 +1181,7 @@ namespace BriviBex
                     {
                         if (sheetIndex == 1) //to get colnames for 1 time only
                         {
-                            arrColHeader[0, colOffset] = dc.ColumnName.ToString();
+                            arrColHeader[0, colOffset] = dc.ColumnName;
                             colOffset++;
                         }
 
@@ -1199,7 +1199,7 @@ namespace BriviBex
                         }
                         else
                         {
-                            arrObj[arrRow, rowOffset] = strVal.ToString().Trim();
+                            arrObj[arrRow, rowOffset] = strVal.Trim();
                         }
                         rowOffset++;
                     }
@@ -1289,7 +1289,7 @@ namespace BriviBex
                     {
                         if (sheetIndex > 0) //to get colnames for 1 time only
                         {
-                            arrColHeader[0, colOffset] = dc.ColumnName.ToString();
+                            arrColHeader[0, colOffset] = dc.ColumnName;
                             colOffset++;
                         }
 
@@ -1307,7 +1307,7 @@ namespace BriviBex
                         }
                         else
                         {
-                            arrObj[arrRow, rowOffset] = strVal.ToString().Trim();
+                            arrObj[arrRow, rowOffset] = strVal.Trim();
                         }
                         rowOffset++;
                     }
@@ -1466,7 +1466,7 @@ namespace BriviBex
                 PendingMailXML PendingmailXml = new PendingMailXML();
                 if (!String.IsNullOrEmpty(strId))
                 {
-                    PendingmailXml.ID = strId.ToString();
+                    PendingmailXml.ID = strId;
                 }
                 else
                 {
@@ -1847,9 +1847,9 @@ namespace BriviBex
                     System.Xml.XmlNode nodeFILENAME = Doc.CreateElement("FILENAME");
                     nodeFILENAME.InnerText = createelements.Path;
 
-                    if (createelements.Filename.ToString() != "")
+                    if (createelements.Filename != "")
                     {
-                        if (createelements.Template.ToString().ToLower().Equals("image_template"))
+                        if (createelements.Template.ToLower().Equals("image_template"))
                         {
                             Base64ToImage(createelements.Path, createelements.Filename, ConfigurationManager.AppSettings["Settings:ImageFilePath"]);
                         }
