@@ -99,11 +99,9 @@ namespace BriviBex
         private void EscalationMail_Load(object sender, EventArgs e)
         {
             OdbcConnection sqlcon = new OdbcConnection(ConfigurationSettings.AppSettings["ConnectionString"]);
-            SqlConnection SqlCon = new SqlConnection(ConfigurationSettings.AppSettings["SqlConnectionString"]);
             try
             {
                 WriteToLog("Page_load Event", "Application Started for "+ strStaticCategory);
-                String SqlConStr = ConfigurationSettings.AppSettings["SqlConnectionString"];
                 SqlConnectionString = ConfigurationSettings.AppSettings["SqlConnectionString"];
                 WriteToLog("Page_load Event", "Before OdbcConnection open ");
                 sqlcon.Open();
@@ -174,7 +172,6 @@ namespace BriviBex
                                     strMailBody = strMailBody.Replace("@LastInvoiceDate", DateTime.Parse(dt.Rows[i]["LastInvoiceDate"].ToString()).ToString("dd/MMM/yyyy"));
                                     strMailBody = strMailBody.Replace("<", "{{").Replace(">", "}}").Replace("\"", "'");
 
-                                    strQuery = string.Empty;
                                     strPrimaryColValue = AddEntryInMailRuleLogTable(dt.Rows[i]["DistributorId"].ToString(), dt.Rows[i]["ActionBy"].ToString());
 
                                     if (!string.IsNullOrEmpty(dt.Rows[i]["EMailIds"].ToString()))
@@ -197,7 +194,6 @@ namespace BriviBex
                                                 arrayCCEmailIds = strMfgEmailIds.Split(',');
                                                 arrayCCEmailIds = arrayCCEmailIds.Where(x => !string.IsNullOrEmpty(x)).ToArray();
 
-                                                strMfgEmailIds = string.Empty;//reset string
                                                 strMfgEmailIds = String.Join(",", arrayCCEmailIds.Distinct(StringComparer.OrdinalIgnoreCase).ToArray());
                                             }
 
@@ -330,7 +326,6 @@ namespace BriviBex
                                             SqlConnection SqlCon1 = new SqlConnection(SqlConnectionString);
                                             SqlCommand SqlCmd = new SqlCommand("dbo.prUpdateDNFAndTracker", SqlCon1);
                                             SqlCmd.CommandTimeout = 0;
-                                            SqlCmd.CommandText = "dbo.prUpdateDNFAndTracker";
 
                                             SqlCmd.CommandType = CommandType.StoredProcedure;
                                             WriteToLog("prUpdateDNFAndTracker", "Before Setting Store Procedure Parameter");
@@ -341,7 +336,6 @@ namespace BriviBex
                                             SqlCmd.Parameters["@TypeDNFTrackerDetails"].Value = dtResponseDNFIssue;
 
                                             SqlCon1.Open();
-                                            SqlCmd.CommandTimeout = 0;
                                             WriteToLog("prUpdateDNFAndTracker", "After Executing Store Procedure For User ");
 
                                             SqlDataAdapter Sqlda = new SqlDataAdapter();
@@ -467,8 +461,7 @@ namespace BriviBex
 
                                 if (dsUnmapped.Tables.Count > 0)
                                 {
-                                    DataTable dt = new DataTable();
-                                    dt = dsUnmapped.Tables[0];
+                                    DataTable dt = dsUnmapped.Tables[0];
 
                                     DataView view = new DataView(dt);
                                     DataTable distinctEmailIds = view.ToTable(true, "EMailIds");
@@ -548,8 +541,7 @@ namespace BriviBex
 
                         if (ds.Tables.Count > 0)
                         {
-                            DataTable dt = new DataTable();
-                            dt = ds.Tables[0];
+                            DataTable dt = ds.Tables[0];
                             for (int i = 0; i < dt.Rows.Count; i++)
                             {
                                 string strMailBody = dt.Rows[i]["MailBody"].ToString();
@@ -574,8 +566,7 @@ namespace BriviBex
 
                         if (ds.Tables.Count > 0)
                         {
-                            DataTable dt = new DataTable();
-                            dt = ds.Tables[0];
+                            DataTable dt = ds.Tables[0];
                             for (int i = 0; i < dt.Rows.Count; i++)
                             {
                                 WriteToPendingWhatsAppXML(dt.Rows[i]["Id"].ToString(), "", dt.Rows[i]["MobileNumber"].ToString(), dt.Rows[i]["TemplateName"].ToString(),
@@ -657,7 +648,6 @@ namespace BriviBex
                                 }
                                 strMailBody = strMailBody.Replace("<", "{{").Replace(">", "}}").Replace("\"", "'");
 
-                                strPrimaryColValue = string.Empty;
                                 strPrimaryColValue = AddEntryInMailRuleLogTable(dt.Rows[i]["DistributorId"].ToString(), dt.Rows[i]["ActionBy"].ToString());
 
                                 if (!string.IsNullOrEmpty(dt.Rows[i]["EMailIds"].ToString()))
@@ -690,8 +680,7 @@ namespace BriviBex
                             {
                                 WriteToLog("Page_load Event", "After procedure called prDistributorFileUploadTriggerMails record count - '" + ds.Tables[0].Rows.Count.ToString() + "'");
 
-                                DataTable dt = new DataTable();
-                                dt = ds.Tables[0];
+                                DataTable dt = ds.Tables[0];
                                 for (int i = 0; i < dt.Rows.Count; i++)
                                 {
                                     string strMailBody = dt.Rows[i]["MailBody"].ToString();
@@ -755,7 +744,7 @@ namespace BriviBex
                                         if (dsSalesValidation.Tables.Count > 0)
                                         {
                                             WriteToLog("dsSalesValidation", "Inside loop ");
-                                            var FilepathToPass = strMailUploadData + "Secondary_" + dsDistributors.Tables[0].Rows[j]["ErpCode"]?.ToString() + "_" + strSNSDate + "_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xlsx"; ;
+                                            var FilepathToPass = strMailUploadData + "Secondary_" + dsDistributors.Tables[0].Rows[j]["ErpCode"]?.ToString() + "_" + strSNSDate + "_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xlsx";
 
                                             string strDistId = dsDistributors.Tables[0].Rows[j]["DistributorId"].ToString();
                                             strDistId = strDistId.PadLeft(15, '0');
@@ -991,7 +980,6 @@ namespace BriviBex
 
         public static string Encrypt(string toEncrypt, bool useHashing)
         {
-            string base64 = string.Empty;
             byte[] keyArray;
             byte[] toEncryptArray = UTF8Encoding.UTF8.GetBytes(toEncrypt);
 
@@ -1015,8 +1003,7 @@ namespace BriviBex
             byte[] resultArray = cTransform.TransformFinalBlock(toEncryptArray, 0, toEncryptArray.Length);
             tdes.Clear();
             string strtoEncrypt = Convert.ToBase64String(resultArray, 0, resultArray.Length);
-            base64 = UrlEncode(strtoEncrypt);
-            return base64;
+            return UrlEncode(strtoEncrypt);
         }
 
         private static readonly String reservedCharacters = "!*'();:@&=+$,/?%#[]";
@@ -1051,8 +1038,7 @@ namespace BriviBex
 
                 foreach (string strDt in jsonParts)
                 {
-                    string sDt = strDt;
-                    sDt = strDt.Replace("{", "").Replace("}", "");
+                    string sDt = strDt.Replace("{", "").Replace("}", "");
                     string[] jsonRows = sDt.Split(new string[] { "," + ch }, StringSplitOptions.None);
 
                     foreach (string row in jsonRows)
@@ -1083,8 +1069,7 @@ namespace BriviBex
 
                 foreach (string strDt in jsonParts)
                 {
-                    string sDt = strDt;
-                    sDt = strDt.Replace("{", "").Replace("}", "").Replace("\n", "").Replace("\t", "").Replace("         ", "").Replace("      ", "");
+                    string sDt = strDt.Replace("{", "").Replace("}", "").Replace("\n", "").Replace("\t", "").Replace("         ", "").Replace("      ", "");
                     string[] jsonRows = sDt.Split(new string[] { "," + ch }, StringSplitOptions.None);
                     DataRow dr = dt.NewRow();
 
@@ -1140,7 +1125,6 @@ namespace BriviBex
             Excel.Workbook xlWorkBook = null;
             Excel._Worksheet xlWorkSheet = null;
 
-            string tempfilename = fileName;
             try
             {
                 WriteToLog("SalesValidationUsingExcelObject", "Start");
@@ -1159,9 +1143,6 @@ namespace BriviBex
                 int rowOffset = 0;
                 int sheetIndex = 0;
                 string strVal = "";
-                String[] HeaderParts = { CName, ReportTitle, "Generated on " + DateTime.Now.ToString(), Control, WC, Criteria };
-
-                string[,] arrHeader = new string[HeaderParts.Length + 1, 1];
 
                 OFFSET_COL = dtRows.Columns.Count;
 
@@ -1169,7 +1150,6 @@ namespace BriviBex
                 object[,] arrObj = new object[dtRows.Rows.Count + 1, OFFSET_COL];
                 string[,] arrColHeader = new string[1, OFFSET_COL];
                 int arrRow = 0;
-                int arrColIdx = 0;
 
                 foreach (DataRow rw in dtRows.Rows)
                 {
@@ -1227,7 +1207,7 @@ namespace BriviBex
             finally
             {
                 if (xlApp != null) xlApp.DisplayAlerts = false;
-                xlWorkBook?.Close(true, tempfilename, Type.Missing);
+                xlWorkBook?.Close(true, fileName, Type.Missing);
                 xlApp?.Workbooks.Close();
 
                 xlApp?.Quit();
@@ -1246,7 +1226,6 @@ namespace BriviBex
             Excel.Workbook xlWorkBook = null;
             Excel._Worksheet xlWorkSheet = null;
 
-            string tempfilename = fileName;
             try
             {
                 WriteToLog("UnmappedItemsUsingExcelObject", "Start");
@@ -1264,9 +1243,6 @@ namespace BriviBex
                 int rowOffset = 0;
                 int sheetIndex = 0;
                 string strVal = "";
-                String[] HeaderParts = { CName, ReportTitle, "Generated on " + DateTime.Now.ToString(), Control, WC, Criteria };
-
-                string[,] arrHeader = new string[HeaderParts.Length + 1, 1];
 
                 OFFSET_COL = dtRows[0].Table.Columns.Count;
 
@@ -1274,7 +1250,6 @@ namespace BriviBex
                 object[,] arrObj = new object[dtRows.Length + 1, OFFSET_COL];
                 string[,] arrColHeader = new string[1, OFFSET_COL];
                 int arrRow = 0;
-                int arrColIdx = 0;
 
                 foreach (DataRow rw in dtRows)
                 {
@@ -1332,7 +1307,7 @@ namespace BriviBex
             finally
             {
                 if (xlApp != null) xlApp.DisplayAlerts = false;
-                xlWorkBook?.Close(true, tempfilename, Type.Missing);
+                xlWorkBook?.Close(true, fileName, Type.Missing);
                 xlApp?.Workbooks.Close();
 
                 xlApp?.Quit();
@@ -1775,9 +1750,8 @@ namespace BriviBex
                 string destPath = string.Empty;
                 if (String.IsNullOrEmpty(path))
                 {
-                    destPath = path;
-                    destPath = destPath + "\\PendingWhatsAppRaw\\PendingWhatsApp_Raw_" + DateTime.Now.ToString("ddMMyyyyHHmmssfff") + ".xml";
-                    filepath1 = filepath1 + "\\PendingWhatsApp\\PendingWhatsApp_Raw_" + DateTime.Now.ToString("ddMMyyyyHHmmssfff") + ".xml";
+                    destPath = path + "\\PendingWhatsAppRaw\\PendingWhatsApp_Raw_" + DateTime.Now.ToString("ddMMyyyyHHmmssfff") + ".xml";
+                    filepath1 = "\\PendingWhatsApp\\PendingWhatsApp_Raw_" + DateTime.Now.ToString("ddMMyyyyHHmmssfff") + ".xml";
                     filepath = path + "\\PendingWhatsAppRaw";
                     if (!Directory.Exists(filepath)) //create directory for destpath
                     {
@@ -1955,19 +1929,14 @@ namespace BriviBex
 
         public void Base64ToImage(string imageName, string base64ImageRepresentation, string strfilepath)
         {
-            string filepath = string.Empty;
-            string filename = string.Empty;
-            bool blnflag = false;
+            string filepath = strfilepath;
             try
             {
-                filepath = strfilepath;
-                filename = imageName;
-                blnflag = Directory.Exists(filepath);
-                if (!blnflag) //create directory for destpath
+                if (!Directory.Exists(filepath)) //create directory for destpath
                 {
                     Directory.CreateDirectory(filepath);
                 }
-                filepath = filepath + filename;
+                filepath = filepath + imageName;
 
                 byte[] bytes = Convert.FromBase64String(base64ImageRepresentation);
                 if (ConfigurationManager.AppSettings["ImageCompression"].ToUpper().Equals("TRUE"))
@@ -2007,8 +1976,6 @@ namespace BriviBex
                 {
                     targetFilepath = Path.Combine(ConfigurationManager.AppSettings["upload_path"], FileName);
                 }
-                String UnzipFiles = ConfigurationManager.AppSettings["UnzipFiles"];
-                String IsDeleteFromServer = ConfigurationManager.AppSettings["IsDeleteFromServer"];
 
                 WriteToLog("FilePath ", targetFilepath);
 
