@@ -145,7 +145,7 @@ namespace BriviBex
                             dt = ds.Tables[0];
                         }
 
-                        string EMailIds = "";
+                        string strNextEMailIdsLevel = "";
                         string getDetailsDistIds = "";
                         string strMfgEmailIds = string.Empty;
                         if (dt.Rows.Count > 0)
@@ -154,9 +154,9 @@ namespace BriviBex
                             {
                                 string strMailBody = "";
                                 if (i == dt.Rows.Count - 1)
-                                    EMailIds = "";
+                                    strNextEMailIdsLevel = "";
                                 else
-                                    EMailIds = dt.Rows[i + 1]["EMailIds"].ToString() + "-" + dt.Rows[i + 1]["RuleLevel"].ToString();
+                                    strNextEMailIdsLevel = dt.Rows[i + 1]["EMailIds"].ToString() + "-" + dt.Rows[i + 1]["RuleLevel"].ToString();
 
                                 if (dt.Rows[i]["ActionBy"].ToString().ToUpper().Equals("DISTRIBUTOR"))
                                 {
@@ -185,7 +185,7 @@ namespace BriviBex
 
                                     if (File.Exists(MailBodyFormatPath + @"\" + strMailBodyFile))
                                     {
-                                        if (dt.Rows[i]["EMailIds"].ToString() + "-" + dt.Rows[i]["RuleLevel"].ToString() != EMailIds)
+                                        if (dt.Rows[i]["EMailIds"].ToString() + "-" + dt.Rows[i]["RuleLevel"].ToString() != strNextEMailIdsLevel)
                                         {
                                             string[] arrayCCEmailIds;
                                             strMfgEmailIds += dt.Rows[i]["CCEmailId"].ToString();
@@ -323,8 +323,8 @@ namespace BriviBex
                                             WriteToLog("Resonse Count: ", dtResponseDNFIssue.Rows.Count.ToString());
                                             DataSet Ds = new DataSet();
 
-                                            SqlConnection SqlCon1 = new SqlConnection(SqlConnectionString);
-                                            SqlCommand SqlCmd = new SqlCommand("dbo.prUpdateDNFAndTracker", SqlCon1);
+                                            SqlConnection SqlCon = new SqlConnection(SqlConnectionString);
+                                            SqlCommand SqlCmd = new SqlCommand("dbo.prUpdateDNFAndTracker", SqlCon);
                                             SqlCmd.CommandTimeout = 0;
 
                                             SqlCmd.CommandType = CommandType.StoredProcedure;
@@ -335,14 +335,14 @@ namespace BriviBex
 
                                             SqlCmd.Parameters["@TypeDNFTrackerDetails"].Value = dtResponseDNFIssue;
 
-                                            SqlCon1.Open();
+                                            SqlCon.Open();
                                             WriteToLog("prUpdateDNFAndTracker", "After Executing Store Procedure For User ");
 
                                             SqlDataAdapter Sqlda = new SqlDataAdapter();
                                             Sqlda.SelectCommand = SqlCmd;
                                             Sqlda.SelectCommand.CommandTimeout = 0;
                                             Sqlda.Fill(Ds, "DNFTRACKER");
-                                            SqlCon1.Close();
+                                            SqlCon.Close();
                                             WriteToLog("Update DNFAndTracker : ", "Completed");
                                         }
                                         else
@@ -367,16 +367,16 @@ namespace BriviBex
 
                             strWorkingDayURL = strWorkingDayURL + "?WorkingDate=" + DateTime.Today.Date.ToString("dd-MMM-yyyy");
 
-                            HttpWebRequest WebRequest1 = (HttpWebRequest)WebRequest.Create(strWorkingDayURL);
-                            WebRequest1.ContentType = "application/json";
-                            WebRequest1.Method = "GET";
-                            WebRequest1.KeepAlive = true;
+                            HttpWebRequest WorkingDayRequest = (HttpWebRequest)WebRequest.Create(strWorkingDayURL);
+                            WorkingDayRequest.ContentType = "application/json";
+                            WorkingDayRequest.Method = "GET";
+                            WorkingDayRequest.KeepAlive = true;
 
                             WriteToLog("SelsalixEscalationMail, GetDNFIssuesDetails:URL: ", strWorkingDayURL);
 
                             string strIsWorkingDay = string.Empty;
-                            HttpWebResponse WebResponse1 = (HttpWebResponse)WebRequest1.GetResponse();
-                            using (StreamReader reader = new StreamReader(WebResponse1.GetResponseStream()))
+                            HttpWebResponse WorkingDayResponse = (HttpWebResponse)WorkingDayRequest.GetResponse();
+                            using (StreamReader reader = new StreamReader(WorkingDayResponse.GetResponseStream()))
                             {
                                 WriteToLog("Download : ", "Response Received");
                                 strIsWorkingDay = reader.ReadToEnd();
@@ -388,10 +388,10 @@ namespace BriviBex
                                 WriteToLog("SelsalixEscalationMail, CreateBulkIssues:URL: ", strCreateBulkIssuesURL);
 
                                 DataSet dsIssues = new DataSet();
-                                string strQuery1 = "exec prDistributorEscalationMail_API '1:000000000000001'";
-                                OdbcDataAdapter da1 = new OdbcDataAdapter(strQuery1, sqlcon);
-                                da1.SelectCommand.CommandTimeout = 0;
-                                da1.Fill(dsIssues);
+                                string strQuery = "exec prDistributorEscalationMail_API '1:000000000000001'";
+                                OdbcDataAdapter da = new OdbcDataAdapter(strQuery, sqlcon);
+                                da.SelectCommand.CommandTimeout = 0;
+                                da.Fill(dsIssues);
 
                                 DataTable dtIssues = new DataTable();
                                 if (dsIssues.Tables.Count > 0)
@@ -472,11 +472,11 @@ namespace BriviBex
                                         if (!string.IsNullOrEmpty(distinctEmailIds.Rows[j]["EMailIds"].ToString()))
                                         {
                                             expression = "EMailIds = '" + distinctEmailIds.Rows[j]["EMailIds"].ToString() + "'";
-                                            DataRow[] sortedRows = dt.Select(expression);
+                                            DataRow[] filteredRows = dt.Select(expression);
 
-                                            var FilepathToPass = strMailUploadData + "UnmappedItem_" + sortedRows[0]["ToName"].ToString() + "_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xlsx";
+                                            var FilepathToPass = strMailUploadData + "UnmappedItem_" + filteredRows[0]["ToName"].ToString() + "_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xlsx";
 
-                                            UnmappedItemsUsingExcelObject(sortedRows, FilepathToPass, "", "", "", "", "", true, true);
+                                            UnmappedItemsUsingExcelObject(filteredRows, FilepathToPass, "", "", "", "", "", true, true);
 
                                             WriteToLog("EscalationMail_Load", "UnmappedItemsUsingExcelObject completed, file created.");
 
@@ -491,23 +491,23 @@ namespace BriviBex
                                                     strMailBody = SR.ReadToEnd();
                                                     strMailBody = strMailBody.Replace("<", "{{").Replace(">", "}}").Replace("\"", "'");
                                                     strMailBody = strMailBody.Replace("@Date", DateTime.Today.ToString("dd/MMM/yyyy"));
-                                                    strMailBody = strMailBody.Replace("@ToName", sortedRows[0]["ToName"].ToString());
+                                                    strMailBody = strMailBody.Replace("@ToName", filteredRows[0]["ToName"].ToString());
                                                     strMailBody = strMailBody.Replace("@LagDays", ds.Tables[0].Rows[i]["RuleLagDays"].ToString());
                                                     strMailBody = strMailBody.Replace("@DistList", strDistributorList);
                                                 }
                                             }
 
-                                            WriteToPendingXML(strEmailSubjectUnmappedItem, strMailBody, sortedRows[0]["EMailIds"].ToString(), sortedRows[0]["CCEmailId"].ToString(), ds.Tables[0].Rows[i]["Id"].ToString(), "", FilepathToPass, strStaticCategory, "");
+                                            WriteToPendingXML(strEmailSubjectUnmappedItem, strMailBody, filteredRows[0]["EMailIds"].ToString(), filteredRows[0]["CCEmailId"].ToString(), ds.Tables[0].Rows[i]["Id"].ToString(), "", FilepathToPass, strStaticCategory, "");
                                             WriteToLog("EscalationMail_Load", "WriteToPendingXML completed, XML entry added.");
                                             strDistributorList = string.Empty;
                                         }
                                         else
                                         {
                                             expression = "EMailIds is null or EMailIds = ''";
-                                            DataRow[] sortedRows = dt.Select(expression);
+                                            DataRow[] filteredRows = dt.Select(expression);
 
-                                            DataView view1 = new DataView(sortedRows.CopyToDataTable());
-                                            DataTable distinctDistCode = view1.ToTable(true, "DistributorCode");
+                                            DataView viewMissingEMailIds = new DataView(filteredRows.CopyToDataTable());
+                                            DataTable distinctDistCode = viewMissingEMailIds.ToTable(true, "DistributorCode");
                                             string strMissingEmailDistributor = ""; 
                                             foreach (DataRow row in distinctDistCode.Rows)
                                             {
@@ -596,7 +596,7 @@ namespace BriviBex
                             dt = ds.Tables[0];
                         }
 
-                        string EMailIds = "";
+                        string strNextEMailIdsLevel = "";
                         string getDetailsDistIds = "";
                         if (dt.Rows.Count > 0)
                         {
@@ -617,9 +617,9 @@ namespace BriviBex
 
                                 string strMailBody = "";
                                 if (i == dt.Rows.Count - 1)
-                                    EMailIds = "";
+                                    strNextEMailIdsLevel = "";
                                 else
-                                    EMailIds = dt.Rows[i + 1]["EMailIds"].ToString() + "-" + dt.Rows[i + 1]["RuleLevel"].ToString();
+                                    strNextEMailIdsLevel = dt.Rows[i + 1]["EMailIds"].ToString() + "-" + dt.Rows[i + 1]["RuleLevel"].ToString();
 
                                 strMailBodyFile = "MailBodyEscalation_" + dt.Rows[i]["RuleId"].ToString() + ".txt";
                                 using (StreamReader SR = File.OpenText(MailBodyFormatPath + @"\" + strMailBodyFile))
@@ -774,11 +774,11 @@ namespace BriviBex
 
                                             string strSubjectApprove = "Secondary Approved - " + dsDistributors.Tables[0].Rows[j]["erpcode"].ToString() + " (" + strSNSDate + ") ";
                                             string strSubjectReject = "Secondary Rejected - " + dsDistributors.Tables[0].Rows[j]["erpcode"].ToString() + " (" + strSNSDate + ") ";
-                                            string Data1 = "Approve_" + PrimaryKey.Trim() + "_" + dsDistributors.Tables[0].Rows[j]["erpcode"].ToString();
-                                            string Data2 = "Reject_" + PrimaryKey.Trim() + "_" + dsDistributors.Tables[0].Rows[j]["erpcode"].ToString();
+                                            string strApproveData = "Approve_" + PrimaryKey.Trim() + "_" + dsDistributors.Tables[0].Rows[j]["erpcode"].ToString();
+                                            string strRejectData = "Reject_" + PrimaryKey.Trim() + "_" + dsDistributors.Tables[0].Rows[j]["erpcode"].ToString();
 
-                                            string strApproveEncryption = Encrypt(Data1, true);
-                                            string strRejectEncryption = Encrypt(Data2, true);
+                                            string strApproveEncryption = Encrypt(strApproveData, true);
+                                            string strRejectEncryption = Encrypt(strRejectData, true);
 
                                             strMailBodyFile = "MailBodyEscalation_" + Id + ".txt";
                                             if (File.Exists(MailBodyFormatPath + @"\" + strMailBodyFile))
@@ -854,7 +854,7 @@ namespace BriviBex
                                         Sqlcmd.Parameters.AddWithValue("@MailSubject", RemSubject);
                                         string PrimaryKey = Sqlcmd.ExecuteScalar().ToString();
 
-                                        string[] RemFileName = RemSubject.Split('_');
+                                        string[] RemSubjectParts = RemSubject.Split('_');
 
                                         strMailBodyFile = "MailBodyEscalation_" + Id + "_REMINDER" + ".txt";
 
@@ -864,7 +864,7 @@ namespace BriviBex
                                             {
                                                 strMailBody = SR.ReadToEnd();
                                                 strMailBody = strMailBody.Replace("@Distributor", dsDistributors.Tables[0].Rows[j]["ToName"].ToString());
-                                                strMailBody = strMailBody.Replace("@Period", DateTime.Parse(RemFileName[2]).ToString("dd/MMM/yyyy") + " to " + DateTime.Parse(RemFileName[3]).ToString("dd/MMM/yyyy"));
+                                                strMailBody = strMailBody.Replace("@Period", DateTime.Parse(RemSubjectParts[2]).ToString("dd/MMM/yyyy") + " to " + DateTime.Parse(RemSubjectParts[3]).ToString("dd/MMM/yyyy"));
                                                 strMailBody = strMailBody.Replace("@Subject", dsDistributors.Tables[0].Rows[j]["MailSubject"].ToString());
                                                 strMailBody = strMailBody.Replace("@MailSentDate", dsDistributors.Tables[0].Rows[j]["MailSentDate"].ToString());
                                             }
@@ -948,7 +948,7 @@ namespace BriviBex
             sqlcon.Close();
 
             string PathName = string.Empty;
-            bool bHeaderPresent = false;
+            bool bWriteHeader = false;
             string strLogPath = strImportPath.ToString() + "Log\\EscalationMailLog\\";
 
             if (!Directory.Exists(strLogPath))
@@ -965,12 +965,12 @@ namespace BriviBex
             {
                 FileStream fs = File.Create(PathName);
                 fs.Close();
-                bHeaderPresent = true;
+                bWriteHeader = true;
             }
 
             tw = new StreamWriter(PathName, true);
 
-            if (bHeaderPresent)
+            if (bWriteHeader)
                 tw.WriteLine("Distributor,ERP Code,Division Name,RuleLagDays,LagDays,LastImportDate,EmailIds");
 
             tw.WriteLine(data);
@@ -1002,8 +1002,8 @@ namespace BriviBex
             ICryptoTransform cTransform = tdes.CreateEncryptor();
             byte[] resultArray = cTransform.TransformFinalBlock(toEncryptArray, 0, toEncryptArray.Length);
             tdes.Clear();
-            string strtoEncrypt = Convert.ToBase64String(resultArray, 0, resultArray.Length);
-            return UrlEncode(strtoEncrypt);
+            string strEncrypted = Convert.ToBase64String(resultArray, 0, resultArray.Length);
+            return UrlEncode(strEncrypted);
         }
 
         private static readonly String reservedCharacters = "!*'();:@&=+$,/?%#[]";
@@ -1039,25 +1039,25 @@ namespace BriviBex
                 foreach (string strDt in jsonParts)
                 {
                     string sDt = strDt.Replace("{", "").Replace("}", "");
-                    string[] jsonRows = sDt.Split(new string[] { "," + ch }, StringSplitOptions.None);
+                    string[] jsonFields = sDt.Split(new string[] { "," + ch }, StringSplitOptions.None);
 
-                    foreach (string row in jsonRows)
+                    foreach (string field in jsonFields)
                     {
                         try
                         {
-                            int idx = row.IndexOf(":");
-                            if (!String.IsNullOrEmpty(row))
+                            int idx = field.IndexOf(":");
+                            if (!String.IsNullOrEmpty(field))
                             {
-                                string strRow = row.Substring(0, idx - 1).Replace("\"", "");
-                                if (!lstDt.Contains(strRow))
+                                string strColumn = field.Substring(0, idx - 1).Replace("\"", "");
+                                if (!lstDt.Contains(strColumn))
                                 {
-                                    lstDt.Add(strRow);
+                                    lstDt.Add(strColumn);
                                 }
                             }
                         }
                         catch (Exception)
                         {
-                            throw new Exception(string.Format("Error Parsing Column Name : {0}", row));
+                            throw new Exception(string.Format("Error Parsing Column Name : {0}", field));
                         }
                     }
                 }
@@ -1070,21 +1070,21 @@ namespace BriviBex
                 foreach (string strDt in jsonParts)
                 {
                     string sDt = strDt.Replace("{", "").Replace("}", "").Replace("\n", "").Replace("\t", "").Replace("         ", "").Replace("      ", "");
-                    string[] jsonRows = sDt.Split(new string[] { "," + ch }, StringSplitOptions.None);
+                    string[] jsonFields = sDt.Split(new string[] { "," + ch }, StringSplitOptions.None);
                     DataRow dr = dt.NewRow();
 
-                    foreach (string row in jsonRows)
+                    foreach (string field in jsonFields)
                     {
                         try
                         {
-                            int idx = row.IndexOf(":");
-                            string strRow = row.Substring(0, idx - 1).Replace("\"", "");
-                            string strValue = row.Substring(idx + 1).Replace("\"", "");
-                            dr[strRow] = strValue;
+                            int idx = field.IndexOf(":");
+                            string strColumn = field.Substring(0, idx - 1).Replace("\"", "");
+                            string strValue = field.Substring(idx + 1).Replace("\"", "");
+                            dr[strColumn] = strValue;
                         }
                         catch (Exception)
                         {
-                            throw new Exception(string.Format("Error Parsing Column Value : {0}", row));
+                            throw new Exception(string.Format("Error Parsing Column Value : {0}", field));
                         }
                     }
                     dt.Rows.Add(dr);
@@ -1140,8 +1140,8 @@ namespace BriviBex
 
                 int OFFSET_COL = 0;
                 int colOffset = 0;
-                int rowOffset = 0;
-                int sheetIndex = 0;
+                int arrCol = 0;
+                int rowNumber = 0;
                 string strVal = "";
 
                 OFFSET_COL = dtRows.Columns.Count;
@@ -1154,12 +1154,12 @@ namespace BriviBex
                 foreach (DataRow rw in dtRows.Rows)
                 {
                     colOffset = 0;
-                    rowOffset = 0;
-                    sheetIndex++;
+                    arrCol = 0;
+                    rowNumber++;
 
                     foreach (DataColumn dc in dtRows.Columns)
                     {
-                        if (sheetIndex == 1) //to get colnames for 1 time only
+                        if (rowNumber == 1) //to get colnames for 1 time only
                         {
                             arrColHeader[0, colOffset] = dc.ColumnName;
                             colOffset++;
@@ -1170,18 +1170,18 @@ namespace BriviBex
                         {
                             if (strVal.Contains("."))
                             {
-                                arrObj[arrRow, rowOffset] = Math.Round(Convert.ToDecimal(strVal), 3);
+                                arrObj[arrRow, arrCol] = Math.Round(Convert.ToDecimal(strVal), 3);
                             }
                             else
                             {
-                                arrObj[arrRow, rowOffset] = Convert.ToDouble(strVal);
+                                arrObj[arrRow, arrCol] = Convert.ToDouble(strVal);
                             }
                         }
                         else
                         {
-                            arrObj[arrRow, rowOffset] = strVal.Trim();
+                            arrObj[arrRow, arrCol] = strVal.Trim();
                         }
-                        rowOffset++;
+                        arrCol++;
                     }
                     arrRow++;
                 }
@@ -1240,8 +1240,8 @@ namespace BriviBex
 
                 int OFFSET_COL = 0;
                 int colOffset = 0;
-                int rowOffset = 0;
-                int sheetIndex = 0;
+                int arrCol = 0;
+                int rowNumber = 0;
                 string strVal = "";
 
                 OFFSET_COL = dtRows[0].Table.Columns.Count;
@@ -1254,15 +1254,15 @@ namespace BriviBex
                 foreach (DataRow rw in dtRows)
                 {
                     colOffset = 0;
-                    rowOffset = 0;
-                    sheetIndex++;
+                    arrCol = 0;
+                    rowNumber++;
 
                     if (!strDistributorList.Contains(rw[3].ToString()))
                         strDistributorList += rw[3].ToString() + ", ";
 
                     foreach (DataColumn dc in rw.Table.Columns)
                     {
-                        if (sheetIndex > 0) //to get colnames for 1 time only
+                        if (rowNumber > 0) //to get colnames for 1 time only
                         {
                             arrColHeader[0, colOffset] = dc.ColumnName;
                             colOffset++;
@@ -1273,18 +1273,18 @@ namespace BriviBex
                         {
                             if (strVal.Contains("."))
                             {
-                                arrObj[arrRow, rowOffset] = Math.Round(Convert.ToDecimal(strVal), 3);
+                                arrObj[arrRow, arrCol] = Math.Round(Convert.ToDecimal(strVal), 3);
                             }
                             else
                             {
-                                arrObj[arrRow, rowOffset] = Convert.ToDouble(strVal);
+                                arrObj[arrRow, arrCol] = Convert.ToDouble(strVal);
                             }
                         }
                         else
                         {
-                            arrObj[arrRow, rowOffset] = strVal.Trim();
+                            arrObj[arrRow, arrCol] = strVal.Trim();
                         }
-                        rowOffset++;
+                        arrCol++;
                     }
                     arrRow++;
                 }
@@ -1677,8 +1677,8 @@ namespace BriviBex
                 TextWriter logfile;
                 if (!File.Exists(logFilePath + logFile))
                 {
-                    FileStream fs1 = File.Create(logFilePath + logFile);
-                    fs1.Close();
+                    FileStream fs = File.Create(logFilePath + logFile);
+                    fs.Close();
                 }
                 logfile = new StreamWriter(logFilePath + logFile, true);
                 logfile.WriteLine(" ------------------------------------------- ");
@@ -1713,17 +1713,17 @@ namespace BriviBex
             try
             {
                 WriteToLog("WriteToPendingWhatsAppXML ", "Start");
-                ImportXmlData.PendingWhatsAppXml PendingSMSXml = new ImportXmlData.PendingWhatsAppXml();
-                PendingSMSXml.SMSID = strId;
-                PendingSMSXml.ScheduledDateTime = ScheduledDateTime;
-                PendingSMSXml.Mobile = Mobile;
-                PendingSMSXml.Template = Template;
-                PendingSMSXml.Type = Type;
-                PendingSMSXml.Parameter = Parameter;
-                PendingSMSXml.Path = Path;
-                PendingSMSXml.Filename = Filename;
-                PendingSMSXml.SentOn = SentOn;
-                bool blnFlag = insertXmlNodePendingWhatsApp(TORVOLORMailerPath,PendingSMSXml);
+                ImportXmlData.PendingWhatsAppXml PendingWhatsAppXml = new ImportXmlData.PendingWhatsAppXml();
+                PendingWhatsAppXml.SMSID = strId;
+                PendingWhatsAppXml.ScheduledDateTime = ScheduledDateTime;
+                PendingWhatsAppXml.Mobile = Mobile;
+                PendingWhatsAppXml.Template = Template;
+                PendingWhatsAppXml.Type = Type;
+                PendingWhatsAppXml.Parameter = Parameter;
+                PendingWhatsAppXml.Path = Path;
+                PendingWhatsAppXml.Filename = Filename;
+                PendingWhatsAppXml.SentOn = SentOn;
+                bool blnFlag = insertXmlNodePendingWhatsApp(TORVOLORMailerPath,PendingWhatsAppXml);
                 if (blnFlag)
                 {
                     WriteToLog("WriteToPendingWhatsAppXML ", "Entry Added Successfully for Mobile " + Mobile);
@@ -1745,36 +1745,36 @@ namespace BriviBex
             bool blnReturnFlag = false;
             try
             {
-                string filepath = string.Empty;
-                string filepath1 = string.Empty;
                 string destPath = string.Empty;
+                string filepath = string.Empty;
+                string pfilepath = string.Empty;
                 if (String.IsNullOrEmpty(path))
                 {
-                    destPath = path + "\\PendingWhatsAppRaw\\PendingWhatsApp_Raw_" + DateTime.Now.ToString("ddMMyyyyHHmmssfff") + ".xml";
-                    filepath1 = "\\PendingWhatsApp\\PendingWhatsApp_Raw_" + DateTime.Now.ToString("ddMMyyyyHHmmssfff") + ".xml";
-                    filepath = path + "\\PendingWhatsAppRaw";
-                    if (!Directory.Exists(filepath)) //create directory for destpath
+                    filepath = path + "\\PendingWhatsAppRaw\\PendingWhatsApp_Raw_" + DateTime.Now.ToString("ddMMyyyyHHmmssfff") + ".xml";
+                    pfilepath = "\\PendingWhatsApp\\PendingWhatsApp_Raw_" + DateTime.Now.ToString("ddMMyyyyHHmmssfff") + ".xml";
+                    destPath = path + "\\PendingWhatsAppRaw";
+                    if (!Directory.Exists(destPath)) //create directory for destpath
                     {
-                        Directory.CreateDirectory(filepath);
+                        Directory.CreateDirectory(destPath);
                     }
                     
                 }
                 else
                 {
-                    destPath = path + "PendingWhatsAppRaw\\PendingWhatsApp_Raw_" + DateTime.Now.ToString("ddMMyyyyHHmmssfff") + ".xml";
-                    filepath1 = path + "\\PendingWhatsApp\\PendingWhatsApp_Raw_" + DateTime.Now.ToString("ddMMyyyyHHmmssfff") + ".xml";
-                    filepath = path + "\\PendingWhatsAppRaw";
-                    if (!Directory.Exists(filepath)) //create directory for destpath
+                    filepath = path + "PendingWhatsAppRaw\\PendingWhatsApp_Raw_" + DateTime.Now.ToString("ddMMyyyyHHmmssfff") + ".xml";
+                    pfilepath = path + "\\PendingWhatsApp\\PendingWhatsApp_Raw_" + DateTime.Now.ToString("ddMMyyyyHHmmssfff") + ".xml";
+                    destPath = path + "\\PendingWhatsAppRaw";
+                    if (!Directory.Exists(destPath)) //create directory for destpath
                     {
-                        Directory.CreateDirectory(filepath);
+                        Directory.CreateDirectory(destPath);
                     }
                 }
                 
-                if (File.Exists(destPath) == false)
+                if (File.Exists(filepath) == false)
                 {
-                    CreateXMLfile(destPath, "PendingWhatsApp");
+                    CreateXMLfile(filepath, "PendingWhatsApp");
                     System.Xml.XmlDocument Doc = new System.Xml.XmlDocument();
-                    Doc.Load(destPath);
+                    Doc.Load(filepath);
                     System.Xml.XmlNode nodeincident = Doc.CreateNode(System.Xml.XmlNodeType.Element, "WHATSAPPMSG", null);
 
                     System.Xml.XmlNode nodeSMSId = Doc.CreateElement("SMSID");
@@ -1847,13 +1847,13 @@ namespace BriviBex
                     nodeincident.AppendChild(nodeSENTON);
 
                     Doc.DocumentElement.AppendChild(nodeincident);
-                    Doc.Save(destPath);
+                    Doc.Save(filepath);
                     blnReturnFlag = true;
                 }
                 else
                 {
                     System.Xml.XmlDocument Doc = new System.Xml.XmlDocument();
-                    Doc.Load(destPath);
+                    Doc.Load(filepath);
                     System.Xml.XmlNode nodeincident = Doc.CreateNode(System.Xml.XmlNodeType.Element, "WHATSAPPMSG", null);
 
                     System.Xml.XmlNode nodeSMSId = Doc.CreateElement("SMSID");
@@ -1914,10 +1914,10 @@ namespace BriviBex
                     nodeincident.AppendChild(nodeSENTON);
 
                     Doc.DocumentElement.AppendChild(nodeincident);
-                    Doc.Save(destPath);
+                    Doc.Save(filepath);
                     blnReturnFlag = true;
                 }
-                File.Move(destPath, filepath1);
+                File.Move(filepath, pfilepath);
             }
             catch (Exception ex)
             {
